@@ -167,14 +167,12 @@ namespace ComInterOpExample
 
                 try
                 {
-                    // The exception is rethrown, so the caller never receives the "ERROR : " text.
                     byte[] bytes = File.ReadAllBytes(path);
                     _result = Convert.ToBase64String(bytes);
                 }
                 catch(Exception ex)
                 {
                     _result = "ERROR : " + ex.Message;
-                throw;
                 }
 
                 return _result;
@@ -223,10 +221,10 @@ namespace ComInterOpExample
                     }
 
                 
-                // Replace removes every ".xml" and is case-sensitive: "a.xml.xml" gives "a", and
-                // "A.XML" stays "A.XML". nameFile and namePath are always equal.
-                string nameFile = Path.GetFileName(xmlFile).Replace(".xml", "");
-                string namePath = Path.GetFileName(xmlFile).Replace(".xml", "");
+                // The name without its extension: "F001-1.XML" gives "F001-1". nameFile and
+                // namePath are always equal.
+                string nameFile = Path.GetFileNameWithoutExtension(xmlFile);
+                string namePath = Path.GetFileNameWithoutExtension(xmlFile);
 
                 // xmlPath is used as given, with a backslash appended before the name.
                 var fileName = String.Format("{0}\\{1}.xml", xmlPath, nameFile);
@@ -309,6 +307,11 @@ namespace ComInterOpExample
                         {
                             Encoding = System.Text.Encoding.GetEncoding("ISO-8859-1")
                         };
+                        XmlDeclaration declaration = docXML.FirstChild as XmlDeclaration;
+                        if (declaration != null)
+                        {
+                            declaration.Encoding = settings.Encoding.WebName;
+                        }
 
                         using (MemoryStream ms2 = new MemoryStream())
                         {
@@ -353,7 +356,7 @@ namespace ComInterOpExample
                 MemoryStream stream = new MemoryStream();
                 // The archive is built in memory with one entry named after the input file, then
                 // written to stream.
-                using (ZipFile zip = new ZipFile(String.Format("{0}.zip", namePath)))
+                using (ZipFile zip = new ZipFile())
                 {
                     zip.AddEntry(String.Format("{0}.xml", nameFile), streamxml2);
                     zip.Save(stream);
@@ -450,7 +453,7 @@ namespace ComInterOpExample
                             continue;
                         }
                         // Files already in the zip's folder are overwritten without notice.
-                        e.Extract(zipPath, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
+                        e.Extract(zipFullPath, Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
                     }
                 }
 
