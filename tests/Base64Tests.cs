@@ -31,9 +31,8 @@ namespace ComInterOpExample.Tests
             Assert.False(File.Exists(path));
 
             // Invalid Base64 returns the exception's message
-            string message = com.base64toArrayByte(path, "not base64!");
-            Assert.NotEqual("", message);
-            Assert.NotEqual("OK", message);
+            string message = Assert.Throws<FormatException>(() => Convert.FromBase64String("not base64!")).Message;
+            Assert.Equal(message, com.base64toArrayByte(path, "not base64!"));
             Assert.False(File.Exists(path));
         }
 

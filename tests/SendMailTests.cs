@@ -43,8 +43,7 @@ namespace ComInterOpExample.Tests
                     Assert.Contains("factura.txt", stored);
 
                     string wrong = com.sendMail("127.0.0.1", port, "ventas@x.pe", "otra", to, "Asunto", "Cuerpo");
-                    Assert.NotEqual("Correo Enviado Correctamente", wrong);
-                    Assert.Contains("-", wrong);
+                    Assert.Contains("Authentication credentials invalid", wrong);
                     Assert.DoesNotContain("Cuerpo", File.ReadAllText(mailbox));
                 }
             }
