@@ -13,7 +13,7 @@ namespace ComInterOpExample.Tests
         [Fact]
         public void SendsThroughStartTlsWithLogin()
         {
-            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            string dir = FirmarXmlTests.NewFolder();
             TestProcess.MakeCertificate(dir);
             string cert = Path.Combine(dir, "cert.pem"), key = Path.Combine(dir, "key.pem"), mailbox = Path.Combine(dir, "mailbox");
             string attachment = Path.Combine(dir, "factura.txt");
