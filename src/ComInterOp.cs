@@ -73,7 +73,7 @@ namespace ComInterOpExample
                 return "Servidor SMTP invalido";
             else if (String.IsNullOrEmpty(accountID))
                 return "Cuenta Usuario invalido";
-            else if (String.IsNullOrEmpty(accountPort.ToString()))
+            else if (accountPort <= 0)
                 return "Cuenta Puerto invalido";
             else if (String.IsNullOrEmpty(accoungPwd))
                 return "Cuenta Password invalido";
@@ -86,43 +86,48 @@ namespace ComInterOpExample
             
             try
             {
-                var _email = new MailMessage();
-                SmtpClient _smtp = new SmtpClient(accountSrv);
-
-
-                _email.From = new MailAddress(accountID);
-
-                foreach(String to in mailTo)
-                    _email.To.Add(to);
-
-                _email.Subject = mailSubject;
-                _email.Body = mailBody;
-
-                // A null attachment list is treated as empty, and empty or nonexistent paths are
-                // skipped without notice.
-                foreach (String att in mailAttachment ?? new string[0])
+                using (var _email = new MailMessage())
+                using (SmtpClient _smtp = new SmtpClient(accountSrv))
+                // Mono's MailMessage.Dispose leaves the attachments' files open, so they are
+                // disposed themselves, after sending or failing
+                using (_email.Attachments)
                 {
-                    //Adicion de archivos adjuntos
-                    if(!String.IsNullOrEmpty(att))
+
+
+                    _email.From = new MailAddress(accountID);
+
+                    foreach(String to in mailTo)
+                        _email.To.Add(to);
+
+                    _email.Subject = mailSubject;
+                    _email.Body = mailBody;
+
+                    // A null attachment list is treated as empty, and empty or nonexistent paths are
+                    // skipped without notice.
+                    foreach (String att in mailAttachment ?? new string[0])
                     {
-                        if(File.Exists(att))
+                        //Adicion de archivos adjuntos
+                        if(!String.IsNullOrEmpty(att))
                         {
-                            System.Net.Mail.Attachment attachment = new System.Net.Mail.Attachment(att);
-                            _email.Attachments.Add(attachment);
-                        }
+                            if(File.Exists(att))
+                            {
+                                System.Net.Mail.Attachment attachment = new System.Net.Mail.Attachment(att);
+                                _email.Attachments.Add(attachment);
+                            }
                         
+                        }
                     }
-                }
                 
 
-                _smtp.Port = accountPort;
-                _smtp.UseDefaultCredentials = false;
-                _smtp.Credentials = new NetworkCredential(accountID, accoungPwd);
-                // SSL is always requested, so the server and port must accept it.
-                _smtp.EnableSsl = true;
-                _smtp.Send(_email);
+                    _smtp.Port = accountPort;
+                    _smtp.UseDefaultCredentials = false;
+                    _smtp.Credentials = new NetworkCredential(accountID, accoungPwd);
+                    // SSL is always requested, so the server and port must accept it.
+                    _smtp.EnableSsl = true;
+                    _smtp.Send(_email);
 
-                return "Correo Enviado Correctamente";
+                    return "Correo Enviado Correctamente";
+                }
             }
             catch ( SmtpException ex)
             {
