@@ -271,10 +271,8 @@ namespace ComInterOpExample
 
                         //Preparando Firma
                         SignedXml signedXml = new SignedXml(docXML);
-                        signedXml.SigningKey = (RSA)certificate.PrivateKey;
-
                         // Set the key that will be used to sign the SignedXml object
-                        signedXml.SigningKey = certificate.PrivateKey;
+                        signedXml.SigningKey = (RSA)certificate.PrivateKey;
 
                         System.Security.Cryptography.Xml.Signature XMLSignature = signedXml.Signature;
 
