@@ -245,11 +245,10 @@ namespace ComInterOpExample
                     X509Certificate2 certificate = new X509Certificate2(crtFile, crtPassword);
 
                     var bytes = System.IO.File.ReadAllBytes(xmlFile);
-                    var base64String = System.Convert.ToBase64String(bytes);
 
                     XmlDocument docXML = new XmlDocument();
                     docXML.XmlResolver = null;
-                    using (MemoryStream ms = new MemoryStream(Convert.FromBase64String(base64String)))
+                    using (MemoryStream ms = new MemoryStream(bytes))
                     {
                         // This must be set before Load. The digest covers the whitespace as
                         // loaded, and the saved file keeps that same whitespace.
