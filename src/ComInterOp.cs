@@ -226,14 +226,12 @@ namespace ComInterOpExample
                     }
 
                 
-                // The name without its extension: "F001-1.XML" gives "F001-1". nameFile and
-                // namePath are always equal.
+                // The name without its extension: "F001-1.XML" gives "F001-1".
                 string nameFile = Path.GetFileNameWithoutExtension(xmlFile);
-                string namePath = Path.GetFileNameWithoutExtension(xmlFile);
 
                 // xmlPath is used as given, with a backslash appended before the name.
                 var fileName = String.Format("{0}\\{1}.xml", xmlPath, nameFile);
-                var fileZipName = String.Format("{0}\\{1}.zip", xmlPath, namePath);
+                var fileZipName = String.Format("{0}\\{1}.zip", xmlPath, nameFile);
 
                 string xmlFirmado = "";
                 string streamXmlZipBase64 = "";
