@@ -233,7 +233,6 @@ namespace ComInterOpExample
                 var fileName = String.Format("{0}\\{1}.xml", xmlPath, nameFile);
                 var fileZipName = String.Format("{0}\\{1}.zip", xmlPath, nameFile);
 
-                string xmlFirmado = "";
                 string streamXmlZipBase64 = "";
 
                 try
